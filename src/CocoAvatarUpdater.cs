@@ -8,7 +8,7 @@ namespace CocoSuit
     /// Runs after the base body update each frame: it lifts the hips during emotes, then clamps how
     /// far each arm may bend.
     /// </summary>
-    public class CocoAvatarUpdater : AvatarBodyUpdater.AvatarUpdater
+    public class CocoAvatarUpdater : ModelReplacement.AvatarBodyUpdater.AvatarUpdater
     {
         private Transform chest;
         private Arm left, right;
