@@ -37,7 +37,7 @@ namespace GameNetcodeStuff
             bones["metarig"].SetParent(model, false);
             foreach ((string bone, string parent, float x, float y, float z) in Rig)
             {
-                for (int side = 0; side < (bone.EndsWith(".L") ? 2 : 1); side++)
+                for (int side = 0; side < (bone.Contains(".L") ? 2 : 1); side++)
                 {
                     string n = side == 0 ? bone : bone.Replace(".L", ".R"), p = side == 0 ? parent : parent.Replace(".L", ".R");
                     Transform t = new GameObject(n).transform;
