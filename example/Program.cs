@@ -42,11 +42,59 @@ Play("hurt, 1 frame later", Frame);
 Play("hurt, 1.4 s later", 1.4f - Frame);
 Play("hurt, 1.6 s later", 0.2f);
 
+// Motion: walking, standing on the ship while it moves, sitting in an emote, an arm bent far.
+GameObject prefab = AssetBundle.LoadFromFile(Path.Combine(AppContext.BaseDirectory, "coco")).LoadAsset<GameObject>("Assets/Coco/Coco.prefab");
+Transform tip = Bone(model, "Coco_TailTip_end"), restTip = Bone(prefab, "Coco_TailTip_end");
+Move(1f, player.transform, new Vector3(3f, 0f, 0f));
+Console.WriteLine($"Walking sideways 1 s at 3 m/s: the tail tip lags {Behind(Vector3.right):F3} m behind its rest place");
+Move(2f, player.transform, Vector3.zero);
+Console.WriteLine($"Standing still 2 s: the tail tip is {Behind(Vector3.right):F3} m behind its rest place");
+GameObject ship = new GameObject("Ship");
+player.transform.SetParent(ship.transform, true);
+Move(1f, ship.transform, new Vector3(5f, 0f, 0f));
+Console.WriteLine($"On the ship while it moves 1 s at 5 m/s: the tail tip is {Behind(Vector3.right):F3} m behind its rest place (held at rest)");
+
+player.performingEmote = true;
+Rig("thigh.L").localRotation = Rig("thigh.R").localRotation = Quaternion.Euler(new Vector3(-90f, 0f, 0f));
+Rig("shin.L").localRotation = Rig("shin.R").localRotation = Quaternion.Euler(new Vector3(90f, 0f, 0f));
+Animator coco = model.GetComponent<Animator>();
+float Height(HumanBodyBones b) => coco.GetBoneTransform(b).position.y - player.transform.position.y;
+foreach ((string seat, float spine) in new[] { ("on a chair", 0.55f), ("on the floor", 0.1f) })
+{
+    Rig("spine").localPosition = new Vector3(0f, spine, 0f);
+    Move(0.5f, player.transform, Vector3.zero);
+    Console.WriteLine($"Sitting {seat} in an emote, legs bent: Coco's hips {Height(HumanBodyBones.Hips):F3} m above the player's feet, lower legs and feet at least "
+        + $"{new[] { HumanBodyBones.LeftLowerLeg, HumanBodyBones.LeftFoot, HumanBodyBones.RightLowerLeg, HumanBodyBones.RightFoot }.Min(Height):F3} m");
+}
+player.performingEmote = false;
+Rig("spine").localPosition = new Vector3(0f, 1f, 0f);
+Rig("thigh.L").localRotation = Rig("thigh.R").localRotation = Rig("shin.L").localRotation = Rig("shin.R").localRotation = Quaternion.identity;
+
+Rig("arm.L_upper").localRotation = Quaternion.Euler(new Vector3(0f, 0f, 150f));
+Rig("arm.L_lower").localRotation = Quaternion.Euler(new Vector3(100f, 0f, 0f));
+Move(0.5f, player.transform, Vector3.zero);
+Transform chest = coco.GetBoneTransform(HumanBodyBones.Chest), upper = coco.GetBoneTransform(HumanBodyBones.LeftUpperArm);
+Vector3 restArm = Quaternion.Inverse(Bone(prefab, "Chest").rotation) * Bone(prefab, "LeftUpperArm").up;
+Console.WriteLine($"Left arm bent far (player's shoulder 150°, elbow 100°): Coco's upper arm {Vector3.Angle(chest.rotation * restArm, upper.up):F1}° from its rest direction, "
+    + $"forearm {Vector3.Angle(upper.up, coco.GetBoneTransform(HumanBodyBones.LeftLowerArm).up):F1}° from the upper arm");
+
 player.KillPlayer();
 player.voicePlayerState.IsSpeaking = true;
 Play("dead, talking, 2 s", 2f);
 
 static string C(Color c) => $"({c.r:0.####}, {c.g:0.####}, {c.b:0.####})";
+static Transform Bone(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+Transform Rig(string name) => Bone(player.gameObject, name);
+float Behind(Vector3 direction) => Vector3.Dot(model.transform.localToWorldMatrix.MultiplyPoint3x4(restTip.position) - tip.position, direction);
+
+void Move(float seconds, Transform mover, Vector3 velocity)
+{
+    for (int i = 0; i < Math.Round(seconds / Frame); i++)
+    {
+        mover.position += velocity * Frame;
+        Engine.Step(Frame);
+    }
+}
 
 void Play(string step, float seconds)
 {
