@@ -13,7 +13,7 @@ const float Frame = 1f / 60f;
 string suit = args.Length > 0 ? args[0] : "Coco";
 
 Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-foreach (string guid in new[] { "meow.ModelReplacementAPI", "x753.More_Suits" })
+foreach (string guid in new[] { "meow.ModelReplacementAPI", "x753.More_Suits", "FlipMods.TooManyEmotes" })
     Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
 Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "CocoSuit.dll"));
 
@@ -65,6 +65,7 @@ foreach ((string seat, float spine) in new[] { ("on a chair", 0.55f), ("on the f
     Move(0.5f, player.transform, Vector3.zero);
     Console.WriteLine($"Sitting {seat} in an emote, legs bent: Coco's hips {Height(HumanBodyBones.Hips):F3} m above the player's feet, lower legs and feet at least "
         + $"{new[] { HumanBodyBones.LeftLowerLeg, HumanBodyBones.LeftFoot, HumanBodyBones.RightLowerLeg, HumanBodyBones.RightFoot }.Min(Height):F3} m");
+    if (spine > 0.5f) EmoteProps();
 }
 player.performingEmote = false;
 Rig("spine").localPosition = new Vector3(0f, 1f, 0f);
@@ -81,6 +82,33 @@ Console.WriteLine($"Left arm bent far (player's shoulder 150°, elbow 100°): Co
 player.KillPlayer();
 player.voicePlayerState.IsSpeaking = true;
 Play("dead, talking, 2 s", 2f);
+
+// TooManyEmotes' part while sitting on the chair: three props under the player's "EmoteProps".
+void EmoteProps()
+{
+    Transform parent = new GameObject("EmoteProps").transform;
+    parent.SetParent(player.transform, false);
+    Transform[] props =
+    {
+        Prop(parent, "guitar_prop(Clone)", Rig("hand.L").position, new Vector3(0.3f, 0.6f, 0.1f)),
+        Prop(parent, "old_chair.prop(Clone)", player.transform.position + new Vector3(0f, 0.25f, -0.1f), new Vector3(0.5f, 0.5f, 0.5f)),
+        Prop(parent, "jug_prop(Clone)", Rig("spine.004").position + new Vector3(0f, 0.1f, 0.15f), new Vector3(0.15f, 0.2f, 0.15f)),
+    };
+    Vector3[] before = props.Select(p => p.position).ToArray();
+    Move(1.5f, player.transform, Vector3.zero);
+    Console.WriteLine($"Coco's left hand sits {coco.GetBoneTransform(HumanBodyBones.LeftMiddleProximal).position - Rig("hand.L").position} from the player's");
+    for (int i = 0; i < props.Length; i++) Console.WriteLine($"{props[i].name} moved by {props[i].position - before[i]}");
+    UnityEngine.Object.Destroy(parent.gameObject);
+}
+
+static Transform Prop(Transform parent, string name, Vector3 at, Vector3 size)
+{
+    Transform prop = new GameObject(name).transform;
+    prop.SetParent(parent, false);
+    prop.position = at;
+    prop.gameObject.AddComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, size);
+    return prop;
+}
 
 static string C(Color c) => $"({c.r:0.####}, {c.g:0.####}, {c.b:0.####})";
 static Transform Bone(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
