@@ -109,7 +109,7 @@ namespace CocoSuit.Tests
             taken.SetParent(player.transform, true);
             Play(2f * Frame);
 
-            Assert.Empty(emoteProps.GetComponentsInChildren<Transform>(true).Where(t => t.name == "CocoPropAnchor"));
+            Assert.DoesNotContain(emoteProps.GetComponentsInChildren<Transform>(true), t => t.name == "CocoPropAnchor");
             Assert.Same(emoteProps, hidden.parent);
             Assert.Same(player.transform, taken.parent);
         }
@@ -126,7 +126,7 @@ namespace CocoSuit.Tests
             Engine.Step(Frame);
 
             Assert.All(props, p => Assert.Same(emoteProps, p.parent));
-            Assert.Empty(emoteProps.GetComponentsInChildren<Transform>(true).Where(t => t.name == "CocoPropAnchor"));
+            Assert.DoesNotContain(emoteProps.GetComponentsInChildren<Transform>(true), t => t.name == "CocoPropAnchor");
         }
 
         [Theory]

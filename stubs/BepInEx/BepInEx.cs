@@ -30,14 +30,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -51,7 +44,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; set; }
         /// <summary>The path of the plug-in's DLL, as the loader found it.</summary>
         public string Location { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -91,10 +83,8 @@ namespace BepInEx.Bootstrap
         public static BaseUnityPlugin LoadPlugin(Type type, string location)
         {
             BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
-            PluginInfo info = new PluginInfo { Metadata = meta, Location = location };
-            PluginInfos[meta.GUID] = info;
-            info.Instance = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type);
-            return info.Instance;
+            PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = location };
+            return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition Definition { get; protected set; }
         public ConfigDescription Description { get; protected set; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
         public object DefaultValue { get; protected set; }
         internal abstract Type SettingType { get; }
     }
@@ -95,7 +95,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
         internal override Type SettingType => typeof(T);
 
         internal T Clamped(T v) => Description.AcceptableValues is null ? v : (T)Description.AcceptableValues.Clamp(v);

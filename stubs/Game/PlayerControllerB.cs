@@ -1,5 +1,7 @@
 // Stand-in for the game: its player, with the rig that the body update maps, voice, emotes, suits,
 // damage and death. The host spawns a player and drives it.
+using System.Collections.Generic;
+using System.Linq;
 using Dissonance;
 using ModelReplacement;
 using UnityEngine;
@@ -32,7 +34,7 @@ namespace GameNetcodeStuff
             GameObject root = new GameObject(name);
             Transform model = new GameObject("ScavengerModel").transform;
             model.SetParent(root.transform, false);
-            System.Collections.Generic.Dictionary<string, Transform> bones = new System.Collections.Generic.Dictionary<string, Transform>();
+            Dictionary<string, Transform> bones = new Dictionary<string, Transform>();
             bones["metarig"] = new GameObject("metarig").transform;
             bones["metarig"].SetParent(model, false);
             foreach ((string bone, string parent, float x, float y, float z) in Rig)
@@ -48,7 +50,7 @@ namespace GameNetcodeStuff
             }
             PlayerControllerB player = root.AddComponent<PlayerControllerB>();
             player.thisPlayerModel = model.gameObject.AddComponent<SkinnedMeshRenderer>();
-            player.thisPlayerModel.bones = new System.Collections.Generic.List<Transform>(bones.Values).ToArray();
+            player.thisPlayerModel.bones = bones.Values.ToArray();
             return player;
         }
 

@@ -68,8 +68,6 @@ namespace UnityEngine
     {
         internal string[] blendShapeNames = new string[0];
 
-        public int blendShapeCount => blendShapeNames.Length;
-
         /// <summary>-1 when the mesh has no blend shape of that name.</summary>
         public int GetBlendShapeIndex(string blendShapeName) => Array.IndexOf(blendShapeNames, blendShapeName);
     }
