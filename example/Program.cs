@@ -1,5 +1,7 @@
 // The start: plays BepInEx's part (the config folder, the list of loaded plug-ins, loading the
-// plug-in's DLL) and the game's (a player who puts on a suit). The first argument names the suit.
+// plug-in's DLL) and the game's (a player who puts on a suit, talks, is hurt, walks, rides the ship,
+// sits in emotes with TooManyEmotes' props, bends an arm and dies), and prints what comes back.
+// The first argument names the suit.
 using System;
 using System.IO;
 using System.Linq;
