@@ -15,7 +15,6 @@ namespace GameNetcodeStuff
         public bool performingEmote;
         public VoicePlayerState voicePlayerState = new VoicePlayerState();
         public int health = 100;
-        public string currentSuit = "Orange suit";
 
         /// <summary>The game's rig: each bone, its parent and its place in the parent, for the left
         /// side; the right side mirrors it in x.</summary>
@@ -57,7 +56,6 @@ namespace GameNetcodeStuff
         /// <summary>Puts on the suit of that name.</summary>
         public void WearSuit(string suitName)
         {
-            currentSuit = suitName;
             ModelReplacementAPI.SuitChanged(this, suitName);
         }
 
