@@ -84,8 +84,8 @@ namespace CocoSuit
 
             // The upper arm may stray at most 45° from its rest direction, and the forearm at most
             // 35° from the upper arm.
-            const float cone = 45f * Mathf.Deg2Rad;
-            const float elbow = 35f * Mathf.Deg2Rad;
+            const float cone = Tuning.ArmSwingLimit * Mathf.Deg2Rad;
+            const float elbow = Tuning.ElbowBendLimit * Mathf.Deg2Rad;
             Limit(left, cone, elbow);
             Limit(right, cone, elbow);
         }
@@ -116,7 +116,7 @@ namespace CocoSuit
 
             // Straight legs put the hips 0.709 m below the spine and fully bent ones 0.07 m above
             // it; bent = 0.5 gives about 0.32 m below.
-            Vector3 place = humanSpine.position + Vector3.up * Mathf.Lerp(-StandingDrop, 0.07f, bent);
+            Vector3 place = humanSpine.position + Vector3.up * Mathf.Lerp(-StandingDrop, Tuning.SitHeightOffset, bent);
             hips.position = Vector3.Lerp(hips.position, place, emoteWeight);
 
             float floorAt = controller.transform.position.y;

@@ -39,7 +39,7 @@ namespace CocoSuit
             Step("secondary motion", () => { if (Plugin.SecondaryMotion.Value) CocoSpring.Attach(replacementModel.transform, controller.transform); });
             Step("emote props", () =>
             {
-                if (Plugin.AdjustEmoteProps.Value && BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("FlipMods.TooManyEmotes"))
+                if (Plugin.AdjustEmoteProps.Value && BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(CocoEmoteProps.TooManyEmotesGuid))
                 {
                     replacementModel.AddComponent<CocoEmoteProps>().Init(controller, replacementModel.GetComponentInChildren<Animator>());
                 }

@@ -2,7 +2,6 @@ using System;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using CocoSuit;
 using ModelReplacement;
 using UnityEngine;
 
@@ -14,7 +13,7 @@ namespace CocoSuit
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency("meow.ModelReplacementAPI", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("x753.More_Suits", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("FlipMods.TooManyEmotes", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(CocoEmoteProps.TooManyEmotesGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "coco.CocoSuit";
@@ -41,9 +40,8 @@ namespace CocoSuit
 
             VoiceMouth = Config.Bind("Visuals", "MouthMovesWithVoice", true, "Open Coco's mouth while the player is talking in voice chat.");
             SecondaryMotion = Config.Bind("Visuals", "SecondaryMotion", true, "Let Coco's tail, wings, head tip and emote ball sway.");
-            // This default matches Tuning.SwayAmountDefault. CocoSpring reads the value every
-            // frame and clamps it again.
-            SwayAmount = Config.Bind("Visuals", "SwayAmount", 0.08f, new ConfigDescription("How much Coco's movement swings his tail, wings, head tip and emote ball (0 = barely, 1 = fully floppy). Applies live.", new AcceptableValueRange<float>(0f, 1f)));
+            // CocoSpring reads the value every frame and clamps it again.
+            SwayAmount = Config.Bind("Visuals", "SwayAmount", Tuning.SwayAmountDefault, new ConfigDescription("How much Coco's movement swings his tail, wings, head tip and emote ball (0 = barely, 1 = fully floppy). Applies live.", new AcceptableValueRange<float>(0f, 1f)));
             EmoteHeightFix = Config.Bind("Emotes", "RaiseWhenSitting", true, "During emotes, lift Coco's model (not your hitbox) so he sits on chairs and the floor instead of sinking into them.");
             AdjustEmoteProps = Config.Bind("Emotes", "AdjustEmoteProps", true, "Place TooManyEmotes props (instruments, masks, ...) on Coco. Per-prop placement can be tuned in coco.CocoSuit.EmoteProps.json.");
             // This must run after every Bind. Binding takes an entry out of the orphan list, so

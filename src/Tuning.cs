@@ -18,7 +18,7 @@ namespace CocoSuit
         public const float ElbowBendLimit = 35f;
         public const float SitHeightOffset = 0.07f;
         /// <summary>
-        /// This must match the SwayAmount default in Plugin.
+        /// This is the SwayAmount default in Plugin.
         /// </summary>
         public const float SwayAmountDefault = 0.08f;
     }
