@@ -141,13 +141,13 @@ namespace CocoSuit
             if (arm == null) return;
 
             Vector3 restDir = chest.rotation * arm.restDirChest;
-            Vector3 should = arm.upper.up;
-            if (Vector3.Angle(restDir, should) * Mathf.Deg2Rad > cone)
+            Vector3 animated = arm.upper.up;
+            if (Vector3.Angle(restDir, animated) * Mathf.Deg2Rad > cone)
             {
                 // Turning the rest direction by exactly the cone angle toward the animated one
                 // lands on the cone's edge.
-                Vector3 clamped = Vector3.RotateTowards(restDir, should, cone, 0f);
-                arm.upper.rotation = Quaternion.FromToRotation(should, clamped) * arm.upper.rotation;
+                Vector3 clamped = Vector3.RotateTowards(restDir, animated, cone, 0f);
+                arm.upper.rotation = Quaternion.FromToRotation(animated, clamped) * arm.upper.rotation;
             }
 
             // Read again because the shoulder clamp may have turned the upper arm.

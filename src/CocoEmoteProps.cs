@@ -477,9 +477,9 @@ namespace CocoSuit
                 {
                     // A first run writes every known prop, with its built-in setting where there
                     // is one and a default entry otherwise.
-                    PropSettings empty = new PropSettings { props = KnownProps.Select(n =>
+                    PropSettings defaults = new PropSettings { props = KnownProps.Select(n =>
                         BuiltIn.TryGetValue(n, out PropSetting s) ? s : new PropSetting { name = n }).ToArray() };
-                    File.WriteAllText(SettingsPath, JsonUtility.ToJson(empty, true));
+                    File.WriteAllText(SettingsPath, JsonUtility.ToJson(defaults, true));
                 }
 
                 DateTime stamp = File.GetLastWriteTimeUtc(SettingsPath);

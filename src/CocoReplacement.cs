@@ -14,7 +14,7 @@ namespace CocoSuit
         /// checks the array length before using either one.
         /// </summary>
         private const int EyesSlot = 1;
-        private const int GlowSlot = 2;
+        private const int BallSlot = 2;
 
         private CocoFace face;
 
@@ -62,9 +62,9 @@ namespace CocoSuit
             // This array is a copy of the renderer's materials, so it is assigned back at the end.
             Material[] materials = smr.materials;
             if (materials.Length > EyesSlot) TuneEyes(materials[EyesSlot]);
-            if (materials.Length > GlowSlot)
+            if (materials.Length > BallSlot)
             {
-                Material ball = materials[GlowSlot];
+                Material ball = materials[BallSlot];
                 ball.SetColor("_EmissiveColor", BallColor * Tuning.EmoteBallGlow);
                 ball.SetColor("_EmissiveColorLDR", BallColor);
                 ball.SetFloat("_EmissiveIntensity", Tuning.EmoteBallGlow);

@@ -156,7 +156,7 @@ namespace CocoSuit
             }
 
             platformHold = Mathf.Max(0f, platformHold - dt);
-            bool deckMoving = platformHold > 0f;
+            bool platformMoving = platformHold > 0f;
             // When the parent changes, nothing is carried this frame, and a tip that lands over 2
             // units off is snapped by the teleport check.
             frame = sampledFrame;
@@ -172,7 +172,7 @@ namespace CocoSuit
 
                 // Snap to rest on the first frame, while the parent moves, or
                 // after a teleport.
-                if (!primed || deckMoving || (rest - link.tip).sqrMagnitude > TeleportDistance * TeleportDistance)
+                if (!primed || platformMoving || (rest - link.tip).sqrMagnitude > TeleportDistance * TeleportDistance)
                 {
                     link.prevTip = link.tip = rest;
                     link.lastOrigin = bindOrigin;
@@ -196,10 +196,10 @@ namespace CocoSuit
 
                 // No link swings more than 75 degrees from its rest direction;
                 // keep its length, and a clamp drops the velocity.
-                Vector3 serverAxis = rest - bindOrigin;
+                Vector3 restDir = rest - bindOrigin;
                 Vector3 wantAxis = link.tip - bindOrigin;
-                bool clamped = Vector3.Angle(serverAxis, wantAxis) > MaxSwingDegrees;
-                Vector3 limitedAxis = Vector3.RotateTowards(serverAxis, wantAxis,
+                bool clamped = Vector3.Angle(restDir, wantAxis) > MaxSwingDegrees;
+                Vector3 limitedAxis = Vector3.RotateTowards(restDir, wantAxis,
                     Mathf.Deg2Rad * MaxSwingDegrees, 0f);
                 link.tip = bindOrigin + limitedAxis.normalized * link.length;
                 // Zeroing the velocity stops the tip from pushing against the limit again next
