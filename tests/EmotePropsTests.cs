@@ -35,7 +35,7 @@ namespace CocoSuit.Tests
             return prop;
         }
 
-        private Transform Rig(string name) => player.thisPlayerModel.bones.First(b => b.name == name);
+        private Transform Rig(string name) => Find(player.gameObject, name);
         private Transform Coco(HumanBodyBones bone) => Model(player).GetComponent<Animator>().GetBoneTransform(bone);
         private string Anchor(string key) => Log.Split('\n').Last(l => l.Contains($"Emote prop {key}: ")).Split(" -> ")[1].Trim();
         private static void AssertNear(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-4f, $"{expected} != {actual}");

@@ -2,6 +2,7 @@
 // the test's own, the plug-in loaded as BepInEx loads it, a player and frames.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using CocoSuit;
@@ -56,6 +57,8 @@ namespace CocoSuit.Tests
             Engine.Step(Frame);
             return player;
         }
+
+        protected static Transform Find(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
         protected static GameObject Model(PlayerControllerB player) => player.GetComponent<BodyReplacementBase>()?.replacementModel;
 

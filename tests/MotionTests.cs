@@ -21,7 +21,6 @@ namespace CocoSuit.Tests
             coco = model.GetComponent<Animator>();
         }
 
-        private static Transform Find(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
         private Transform Rig(string name) => Find(player.gameObject, name);
 
         /// <summary>The tail tip's offset from its rest place.</summary>

@@ -18,7 +18,7 @@ namespace CocoSuit.Tests
 
             Assert.Equal("Coco(Clone)", model.name);
             player.transform.position = new Vector3(3f, 0f, 1f);
-            Transform head = System.Array.Find(player.thisPlayerModel.bones, b => b.name == "spine.004");
+            Transform head = Find(player.gameObject, "spine.004");
             head.localRotation = Quaternion.Euler(new Vector3(30f, 0f, 0f));
             Engine.Step(Frame);
             Assert.True(model.transform.position == player.transform.position);
